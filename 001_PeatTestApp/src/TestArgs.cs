@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using PeatTestApplication;
+using static PeatTestApp.PeatTestApplication;
 
 namespace PeatTestApp
 {

@@ -1,5 +1,5 @@
 using System;
-using PeatTestApplication;
+using static PeatTestApp.PeatTestApplication;
 
 namespace PeatTestApp
 {
@@ -17,6 +17,34 @@ namespace PeatTestApp
         /// providers are registered under.
         /// </summary>
         public const UInt32 providerType = 24;
+
+        /// <summary>
+        /// CryptAcquireContext flags: CRYPT_VERIFYCONTEXT, CRYPT_NEWKEYSET, CRYPT_DELETEKEYSET.
+        /// </summary>
+        public const UInt32 CryptVerifyContext = 0xF0000000;
+        public const UInt32 CryptNewkeyset = 0x00000008;
+        public const UInt32 CryptDeletekeyset = 0x00000010;
+        /// <summary>
+        /// CryptGenKey flag CRYPT_FORCE_KEY_PROTECTION_HIGH.
+        /// </summary>
+        public const UInt32 CryptForceKeyProtectionHigh = 0x00008000;
+        /// <summary>
+        /// CryptGetProvParam parameters PP_NAME and PP_VERSION.
+        /// </summary>
+        public const UInt32 PpName = 4;
+        public const UInt32 PpVersion = 5;
+        /// <summary>
+        /// NCryptSignHash and NCryptVerifySignature flag BCRYPT_PAD_PKCS1.
+        /// </summary>
+        public const UInt32 BcryptPadPkcs1 = 0x00000002;
+        /// <summary>
+        /// CryptDecodeObject encoding X509_ASN_ENCODING, and the struct types X509_SEQUENCE_OF_ANY,
+        /// X509_OCTET_STRING and X509_INTEGER, which crypt32 takes as an LPCSTR.
+        /// </summary>
+        public const UInt32 X509AsnEncoding = 0x00000001;
+        public static readonly IntPtr X509SequenceOfAny = (IntPtr)34;
+        public static readonly IntPtr X509OctetString = (IntPtr)25;
+        public static readonly IntPtr X509Int = (IntPtr)27;
 
         /// <summary>
         /// Values mirror Win32 and CryptoAPI error codes, so a raw last-error value can be cast
