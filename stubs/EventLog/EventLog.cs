@@ -13,8 +13,7 @@ namespace System.Diagnostics.Eventing.Reader
 {
     public enum PathType
     {
-        LogName = 1,
-        FilePath = 2
+        LogName = 1
     }
 
     public class EventLogQuery
@@ -25,9 +24,9 @@ namespace System.Diagnostics.Eventing.Reader
             Query = query;
         }
 
-        public string Path { get; }
+        internal string Path { get; }
 
-        public string Query { get; }
+        internal string Query { get; }
 
         public bool ReverseDirection { get; set; }
     }

@@ -83,7 +83,7 @@ namespace Security.Tests
         private void SetRegistry(string key, string name, object value)
         {
             string created = null;
-            for (string k = key; k.Contains('\\') && Registry.LocalMachine.OpenSubKey(k) == null; k = k.Substring(0, k.LastIndexOf('\\')))
+            for (string k = key; k != null && Registry.LocalMachine.OpenSubKey(k) == null; k = k.Contains('\\') ? k.Substring(0, k.LastIndexOf('\\')) : null)
             {
                 created = k;
             }
