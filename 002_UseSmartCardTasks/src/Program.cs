@@ -14,6 +14,11 @@ partial class Program {
           case "--command":
             i++;
             options.Command = (UseSmartCardTasks.CommandFor)Enum.Parse(typeof(UseSmartCardTasks.CommandFor), args[i],true);
+            // Enum.Parse also takes numbers and comma-separated lists; only a single command name,
+            // all of which are lower case, selects a command.
+            if (!Enum.IsDefined(typeof(UseSmartCardTasks.CommandFor), args[i].ToLower())) {
+              throw new Exception();
+            }
             validparameters = true;
             break;
 
