@@ -75,12 +75,16 @@ namespace PeatTestApp
         #region Public Methods
 
         /// <summary>
+        /// One font for every dialog shown, so repeated calls do not create a new font each time.
+        /// </summary>
+        private static readonly Font my_font = new Font("Tahoma", 8.25F);
+
+        /// <summary>
         /// Must override/wrap this function to set the Form.Font so this class is
         /// independent of the VisualStudio Designer Resource that sets the Font name and size.
         /// </summary>
         public new DialogResult ShowDialog()
         {
-            Font my_font = new Font("Tahoma", 8.25F);
             this.Font = my_font;
 
             // `new` hides Form.ShowDialog rather than overriding it, so the Tahoma font is applied

@@ -639,6 +639,7 @@ namespace PeatTestApp
             if (errCode != CryptoCNG.SecurityStatus.ErrorSuccess)
             {
                 LogMessage("NCryptSignHash error : " + errCode);
+                Marshal.FreeHGlobal(pPadInfo);
                 // Delete the key pair and the key container.
                 DeleteCNGKey(hKey);
                 return false;
@@ -660,6 +661,7 @@ namespace PeatTestApp
             if (errCode != CryptoCNG.SecurityStatus.ErrorSuccess)
             {
                 LogMessage("NCryptSignHash error : " + errCode);
+                Marshal.FreeHGlobal(pPadInfo);
                 // Delete the key pair and the key container.
                 DeleteCNGKey(hKey);
                 return false;
@@ -681,6 +683,7 @@ namespace PeatTestApp
             if (errCode != CryptoCNG.SecurityStatus.ErrorSuccess)
             {
                 LogMessage("NCryptVerifySignature error : " + errCode);
+                Marshal.FreeHGlobal(pPadInfo);
                 // Delete the key pair and the key container.
                 DeleteCNGKey(hKey);
                 return false;

@@ -58,14 +58,14 @@ namespace PeatTestApp
             ERROR_NOT_ENOUGH_MEMORY = 0x00000008,
             ERROR_NO_MORE_FILES = 0x00000012,
             ERROR_INVALID_PARAMETER = 0x00000057,
-            ERROR_BUSY = 0x0000006b,
+            ERROR_BUSY = 0x000000aa,
             ERROR_MORE_DATA = 0x000000ea,
             ERROR_NO_TOKEN = 0x000003f0,
             ERROR_INSUFFICIENT_BUFFER = 0x0000007a,
             ERROR_NO_MORE_ITEMS = 0x00000103,
             ERROR_NOT_OWNER = 0x00000120,
             ERROR_CANCELLED = 0x000004c7,
-            ERROR_PRIVILEGE_NOT_HELD = 0x000004e2,
+            ERROR_PRIVILEGE_NOT_HELD = 0x00000522,
             /// <summary>
             /// NTE codes have the high bit set, which is why the enum is based on uint rather than
             /// int.
