@@ -77,7 +77,7 @@ partial class Program {
     UseSmartCardTasks.Options options;
     // When parsing fails, help has already been printed and the program exits without running a
     // command.
-    if (ParseCommnadLine(args,out options) == true) {
+    if (ParseCommandLine(args,out options) == true) {
       switch (options.Command) {
         case UseSmartCardTasks.CommandFor.create_cert:
           CreateCertificate(options.CaUrl,options.Action,options.Template,options.Interactive);

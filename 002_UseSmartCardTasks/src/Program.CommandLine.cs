@@ -2,7 +2,7 @@ using System;
 using SmartCardTasks;
 
 partial class Program {
-  static bool ParseCommnadLine(string[] args, out UseSmartCardTasks.Options options) {
+  static bool ParseCommandLine(string[] args, out UseSmartCardTasks.Options options) {
     bool validparameters = false;
     options = new UseSmartCardTasks.Options();
     try {
