@@ -121,18 +121,18 @@ namespace PeatTestApp
 
                 {
                     //Non-Exportable
-                    if (GetProvParamData(out data, out version, "Intel IPT CSP - Non-Exportable Keys"))
+                    if (GetProvParamData(out data, out version, TestConstants.intelEnhancedProviderName))
                     {
-                        _providersToTest.Add(new ProviderItem { _type = ProviderType.CSP, _name = "Intel IPT CSP - Non-Exportable Keys" });
+                        _providersToTest.Add(new ProviderItem { _type = ProviderType.CSP, _name = TestConstants.intelEnhancedProviderName });
 
                         csp1Label.Text += data + Resources.CspVersion + version;
                         csp1Label.Text += "\n";
                     }
 
                     //Exportable
-                    if (GetProvParamData(out data, out version, "Intel IPT CSP - Exportable Keys"))
+                    if (GetProvParamData(out data, out version, TestConstants.intelSecureProviderName))
                     {
-                        _providersToTest.Add(new ProviderItem { _type = ProviderType.CSP, _name = "Intel IPT CSP - Exportable Keys" });
+                        _providersToTest.Add(new ProviderItem { _type = ProviderType.CSP, _name = TestConstants.intelSecureProviderName });
 
                         csp1Label.Text += data + Resources.CspVersion + version;
                         csp1Label.Text += "\n";
@@ -254,7 +254,7 @@ namespace PeatTestApp
                     out hCsp,
                     null,
                     provider,
-                    24, // PROV_RSA_AES
+                    TestConstants.providerType, // PROV_RSA_AES
                     TestConstants.CryptVerifyContext);
                 if (!fSuccess)
                 {
@@ -720,7 +720,7 @@ namespace PeatTestApp
                     out pbData,
                     PszContainer,
                     provider,
-                    24, // PROV_RSA_AES
+                    TestConstants.providerType, // PROV_RSA_AES
                     TestConstants.CryptNewkeyset);                
                 
                 if (!fSuccess)
@@ -774,7 +774,7 @@ namespace PeatTestApp
                     out pbData,
                     PszContainer,
                     provider,
-                    24, // PROV_RSA_AES
+                    TestConstants.providerType, // PROV_RSA_AES
                     TestConstants.CryptDeletekeyset);
             }
         }
