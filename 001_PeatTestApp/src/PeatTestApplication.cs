@@ -301,14 +301,14 @@ namespace PeatTestApp
                 {
                     return false;
                 }
-                uint dwTemp = (uint)Marshal.ReadInt32(pbData);
-                uint minorVersion = dwTemp & 0xFFFF;
+                uint dwVersion = (uint)Marshal.ReadInt32(pbData);
+                uint minorVersion = dwVersion & 0xFFFF;
                 // Each 16-bit half of the provider version is byte-swapped before printing, and
                 // the low half is printed first. Example: memory bytes 00 02 00 01 read as
                 // 0x01000200; the low half 0x0200 becomes 2 and the high half 0x0100 becomes 1,
                 // giving "2" + separator + "1".
                 minorVersion = ((minorVersion & 0xFF) << 8) + ((minorVersion & 0xFF00) >> 8);
-                uint majorVersion = (dwTemp & 0xFFFF0000) >> 16;
+                uint majorVersion = (dwVersion & 0xFFFF0000) >> 16;
                 majorVersion = ((majorVersion & 0xFF) << 8) + ((majorVersion & 0xFF00) >> 8);
                 version = minorVersion + Resources.VersionSeperator + majorVersion;
             }
@@ -706,7 +706,7 @@ namespace PeatTestApp
 
         internal bool ExecuteCSPTest(TestArgs test, string provider)
         {
-            IntPtr pbData = IntPtr.Zero;
+            IntPtr hProv = IntPtr.Zero;
             IntPtr hHash = IntPtr.Zero;
             
 
@@ -717,7 +717,7 @@ namespace PeatTestApp
                 // CRYPT_NEWKEYSET creates the named container and fails if it already exists. The
                 // finally block always deletes it so the next run can create it again.
                 bool fSuccess = Crypto.CryptAcquireContext(
-                    out pbData,
+                    out hProv,
                     PszContainer,
                     provider,
                     TestConstants.providerType, // PROV_RSA_AES
@@ -729,14 +729,14 @@ namespace PeatTestApp
                     return false;
                 }
 
-                if (!GenerateKey(pbData, test, provider))
+                if (!GenerateKey(hProv, test, provider))
                 {
                     return false;
                 }
 
                 // hHash is passed by ref so the finally block can destroy it even if signing
                 // fails.
-                if (!CreateHash(pbData, provider, ref hHash))
+                if (!CreateHash(hProv, provider, ref hHash))
                 {
                     return false;
                 }
@@ -748,7 +748,7 @@ namespace PeatTestApp
 
                 // GenerateKey destroyed its handle, but the key persists in the container. GetEkae
                 // reopens it with CryptGetUserKey.
-                if (test.CreateEkae && !GetEkae(pbData,provider))
+                if (test.CreateEkae && !GetEkae(hProv,provider))
                 {
                     return false;
                 }
@@ -765,13 +765,13 @@ namespace PeatTestApp
                 Crypto.CryptDestroyHash(hHash);
                 // The context is released before the container is deleted. The handle returned by
                 // the delete call is never used.
-                if (pbData != IntPtr.Zero)
+                if (hProv != IntPtr.Zero)
                 {
-                    Crypto.CryptReleaseContext(pbData, 0);
+                    Crypto.CryptReleaseContext(hProv, 0);
                 }
                 // Delete key container
                 Crypto.CryptAcquireContext(
-                    out pbData,
+                    out hProv,
                     PszContainer,
                     provider,
                     TestConstants.providerType, // PROV_RSA_AES
@@ -1181,65 +1181,65 @@ namespace PeatTestApp
 
         private List<byte[]> ParseSequence(byte[] sequenceBytes)
         {
-            IntPtr data1 = IntPtr.Zero;
+            IntPtr pvStructInfo = IntPtr.Zero;
             var blobBytes = new List<byte[]>();
 
-            IntPtr hDerCert = IntPtr.Zero;
+            IntPtr pbEncoded = IntPtr.Zero;
             try
             {
-                hDerCert = Marshal.AllocHGlobal(sequenceBytes.Length);
-                Marshal.Copy(sequenceBytes, 0, hDerCert, sequenceBytes.Length);
+                pbEncoded = Marshal.AllocHGlobal(sequenceBytes.Length);
+                Marshal.Copy(sequenceBytes, 0, pbEncoded, sequenceBytes.Length);
 
-                uint length32 = 0;
+                uint cbStructInfo = 0;
                 // Two-call pattern: a null output buffer asks for the decoded size, and the second
                 // call decodes into a buffer of that size.
                 if (!Crypto.CryptDecodeObject(
                     TestConstants.X509AsnEncoding,
                     TestConstants.X509SequenceOfAny,
-                    hDerCert,
+                    pbEncoded,
                     (uint)sequenceBytes.Length,
                     0,
                     IntPtr.Zero,
-                    out length32))
+                    out cbStructInfo))
                 {
                     throw new Exception("Error parsing EKAE structure.");
                 }
 
-                data1 = Marshal.AllocHGlobal((int)length32);
+                pvStructInfo = Marshal.AllocHGlobal((int)cbStructInfo);
 
                 if (!Crypto.CryptDecodeObject(
                     TestConstants.X509AsnEncoding,
                     TestConstants.X509SequenceOfAny,
-                    hDerCert,
+                    pbEncoded,
                     (uint)sequenceBytes.Length,
                     0,
-                    data1,
-                    out length32))
+                    pvStructInfo,
+                    out cbStructInfo))
                 {
                     throw new Exception("Error parsing EKAE structure.");
                 }
 
                 var structure = new Crypto.CRYPT_SEQUENCE_OF_ANY();
-                Marshal.PtrToStructure(data1, structure);
+                Marshal.PtrToStructure(pvStructInfo, structure);
 
-                // The CRYPT_SEQUENCE_OF_ANY read above points into data1, which stays allocated
-                // until the blobs are copied.
+                // The CRYPT_SEQUENCE_OF_ANY read above points into pvStructInfo, which stays
+                // allocated until the blobs are copied.
                 int size = Marshal.SizeOf(new Crypto.CRYPT_DER_BLOB());
 
                 for (int i = 0; i < structure.Count; i++)
                 {
-                    var dataB = new Crypto.CRYPT_DER_BLOB();
+                    var blob = new Crypto.CRYPT_DER_BLOB();
 
                     // Steps through the unmanaged blob array by the marshaled blob size, so the
                     // stride follows the process bitness.
-                    var data2 = new IntPtr(structure.Blobs.ToInt64() + i * size);
-                    Marshal.PtrToStructure(data2, dataB);
+                    var pBlob = new IntPtr(structure.Blobs.ToInt64() + i * size);
+                    Marshal.PtrToStructure(pBlob, blob);
 
                     // Each payload points into the decode buffer that the finally block frees, so
                     // it is copied out here. Each element is still DER-encoded with its own tag
                     // and length, which lets callers decode it again.
-                    var bytes = new byte[dataB.Length];
-                    Marshal.Copy(dataB.Payload, bytes, 0, (int)dataB.Length);
+                    var bytes = new byte[blob.Length];
+                    Marshal.Copy(blob.Payload, bytes, 0, (int)blob.Length);
 
                     blobBytes.Add(bytes);
                 }
@@ -1248,13 +1248,13 @@ namespace PeatTestApp
             }
             finally
             {
-                if (hDerCert != IntPtr.Zero)
+                if (pbEncoded != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(hDerCert);
+                    Marshal.FreeHGlobal(pbEncoded);
                 }
-                if (data1 != IntPtr.Zero)
+                if (pvStructInfo != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(data1);
+                    Marshal.FreeHGlobal(pvStructInfo);
                 }
             }
         }
@@ -1262,111 +1262,111 @@ namespace PeatTestApp
 
         private byte[] ParseOctectString(byte[] octectBytes)
         {
-            IntPtr data1 = IntPtr.Zero;
-            var dataB = new Crypto.CRYPT_DER_BLOB();
+            IntPtr pvStructInfo = IntPtr.Zero;
+            var blob = new Crypto.CRYPT_DER_BLOB();
 
-            IntPtr hDerCert = IntPtr.Zero;
+            IntPtr pbEncoded = IntPtr.Zero;
             try
             {
-                hDerCert = Marshal.AllocHGlobal(octectBytes.Length);
-                Marshal.Copy(octectBytes, 0, hDerCert, octectBytes.Length);
+                pbEncoded = Marshal.AllocHGlobal(octectBytes.Length);
+                Marshal.Copy(octectBytes, 0, pbEncoded, octectBytes.Length);
 
-                uint length32 = 0;
+                uint cbStructInfo = 0;
                 if (!Crypto.CryptDecodeObject(
                     TestConstants.X509AsnEncoding,
                     TestConstants.X509OctetString,
-                    hDerCert,
+                    pbEncoded,
                     (uint)octectBytes.Length,
                     0,
                     IntPtr.Zero,
-                    out length32))
+                    out cbStructInfo))
                 {
                     throw new Exception("Error parsing EKAE structure.");
                 }
 
-                data1 = Marshal.AllocHGlobal((int)length32);
+                pvStructInfo = Marshal.AllocHGlobal((int)cbStructInfo);
 
                 if (!Crypto.CryptDecodeObject(
                    TestConstants.X509AsnEncoding,
                    TestConstants.X509OctetString,
-                   hDerCert,
+                   pbEncoded,
                    (uint)octectBytes.Length,
                    0,
-                   data1,
-                   out length32))
+                   pvStructInfo,
+                   out cbStructInfo))
                 {
                     throw new Exception("Error parsing EKAE structure.");
                 }
 
-                Marshal.PtrToStructure(data1, dataB);
+                Marshal.PtrToStructure(pvStructInfo, blob);
 
-                var bytes = new byte[dataB.Length];
-                Marshal.Copy(dataB.Payload, bytes, 0, (int)dataB.Length);
+                var bytes = new byte[blob.Length];
+                Marshal.Copy(blob.Payload, bytes, 0, (int)blob.Length);
 
                 return bytes;
             }
             finally
             {
-                if (data1 != IntPtr.Zero)
+                if (pvStructInfo != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(data1);
+                    Marshal.FreeHGlobal(pvStructInfo);
                 }
 
-                if (hDerCert != IntPtr.Zero)
+                if (pbEncoded != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(hDerCert);
+                    Marshal.FreeHGlobal(pbEncoded);
                 }
             }
         }
 
         private int ParseInt(byte[] intBytes)
         {
-            IntPtr data1 = IntPtr.Zero;
-            IntPtr hDerCert = IntPtr.Zero;
+            IntPtr pvStructInfo = IntPtr.Zero;
+            IntPtr pbEncoded = IntPtr.Zero;
             try
             {
-                hDerCert = Marshal.AllocHGlobal(intBytes.Length);
-                Marshal.Copy(intBytes, 0, hDerCert, intBytes.Length);
+                pbEncoded = Marshal.AllocHGlobal(intBytes.Length);
+                Marshal.Copy(intBytes, 0, pbEncoded, intBytes.Length);
 
-                uint length32 = 0;
+                uint cbStructInfo = 0;
                 if (!Crypto.CryptDecodeObject(
                     TestConstants.X509AsnEncoding,
                     TestConstants.X509Int,
-                    hDerCert,
+                    pbEncoded,
                     (uint)intBytes.Length,
                     0,
                     IntPtr.Zero,
-                    out length32))
+                    out cbStructInfo))
                 {
                     throw new Exception("Error parsing EKAE structure.");
                 }
 
-                data1 = Marshal.AllocHGlobal((int)length32);
+                pvStructInfo = Marshal.AllocHGlobal((int)cbStructInfo);
 
                 if (!Crypto.CryptDecodeObject(
                     TestConstants.X509AsnEncoding,
                     TestConstants.X509Int,
-                    hDerCert,
+                    pbEncoded,
                     (uint)intBytes.Length,
                     0,
-                    data1,
-                    out length32))
+                    pvStructInfo,
+                    out cbStructInfo))
                 {
                     throw new Exception("Error parsing EKAE structure.");
                 }
 
                 // X509_INTEGER decodes to a 32-bit int at the start of the buffer.
-                return Marshal.ReadInt32(data1);
+                return Marshal.ReadInt32(pvStructInfo);
             }
             finally
             {
-                if (data1 != IntPtr.Zero)
+                if (pvStructInfo != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(data1);
+                    Marshal.FreeHGlobal(pvStructInfo);
                 }
-                if (hDerCert != IntPtr.Zero)
+                if (pbEncoded != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(hDerCert);
+                    Marshal.FreeHGlobal(pbEncoded);
                 }
             }
         }
