@@ -1157,14 +1157,14 @@ namespace PeatTestApp
                 throw new Exception("Error parsing EKAE structure.");
             }
 
-            var epidSecurityPropertiesOc = ParseOctectString(identitySequence[0]);
+            var epidSecurityPropertiesOc = ParseOctetString(identitySequence[0]);
             var epidSecurityProperties = ParseSequence(epidSecurityPropertiesOc);
             if (identitySequence.Count != 2)
             {
                 throw new Exception("Error parsing EKAE structure.");
             }
 
-            var epidSecurityPropertiesOcOc = ParseOctectString(epidSecurityProperties[0]);
+            var epidSecurityPropertiesOcOc = ParseOctetString(epidSecurityProperties[0]);
             var epidDevicePropSequence = ParseSequence(epidSecurityPropertiesOcOc);
             if (epidDevicePropSequence.Count != 10)
             {
@@ -1260,7 +1260,7 @@ namespace PeatTestApp
         }
 
 
-        private byte[] ParseOctectString(byte[] octectBytes)
+        private byte[] ParseOctetString(byte[] octetBytes)
         {
             IntPtr pvStructInfo = IntPtr.Zero;
             var blob = new Crypto.CRYPT_DER_BLOB();
@@ -1268,15 +1268,15 @@ namespace PeatTestApp
             IntPtr pbEncoded = IntPtr.Zero;
             try
             {
-                pbEncoded = Marshal.AllocHGlobal(octectBytes.Length);
-                Marshal.Copy(octectBytes, 0, pbEncoded, octectBytes.Length);
+                pbEncoded = Marshal.AllocHGlobal(octetBytes.Length);
+                Marshal.Copy(octetBytes, 0, pbEncoded, octetBytes.Length);
 
                 uint cbStructInfo = 0;
                 if (!Crypto.CryptDecodeObject(
                     TestConstants.X509AsnEncoding,
                     TestConstants.X509OctetString,
                     pbEncoded,
-                    (uint)octectBytes.Length,
+                    (uint)octetBytes.Length,
                     0,
                     IntPtr.Zero,
                     out cbStructInfo))
@@ -1290,7 +1290,7 @@ namespace PeatTestApp
                    TestConstants.X509AsnEncoding,
                    TestConstants.X509OctetString,
                    pbEncoded,
-                   (uint)octectBytes.Length,
+                   (uint)octetBytes.Length,
                    0,
                    pvStructInfo,
                    out cbStructInfo))
