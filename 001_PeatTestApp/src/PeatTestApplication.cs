@@ -116,66 +116,62 @@ namespace PeatTestApp
             lbl_lastTest.Visible = !String.IsNullOrEmpty(StatusLabel.Text);
 
             string data;
+            string version;
+
+            //Non-Exportable
+            if (GetProvParamData(out data, out version, TestConstants.intelEnhancedProviderName))
             {
-                string version;
+                _providersToTest.Add(new ProviderItem { _type = ProviderType.CSP, _name = TestConstants.intelEnhancedProviderName });
 
-                {
-                    //Non-Exportable
-                    if (GetProvParamData(out data, out version, TestConstants.intelEnhancedProviderName))
-                    {
-                        _providersToTest.Add(new ProviderItem { _type = ProviderType.CSP, _name = TestConstants.intelEnhancedProviderName });
-
-                        csp1Label.Text += data + Resources.CspVersion + version;
-                        csp1Label.Text += "\n";
-                    }
-
-                    //Exportable
-                    if (GetProvParamData(out data, out version, TestConstants.intelSecureProviderName))
-                    {
-                        _providersToTest.Add(new ProviderItem { _type = ProviderType.CSP, _name = TestConstants.intelSecureProviderName });
-
-                        csp1Label.Text += data + Resources.CspVersion + version;
-                        csp1Label.Text += "\n";
-                    }
-
-                    // Get CNG
-                    List<String> cngProvider = CryptoCNG.GetIntelCngProviders();
-
-                    foreach (string cngProv in cngProvider)
-                    {
-                        _providersToTest.Add(new ProviderItem { _type = ProviderType.CNG, _name = cngProv });
-
-                        string cngVersion;
-                        sb.Append(cngProv);
-                        if (GetKSPVersion(cngProv, out cngVersion)) 
-                        {
-                            sb.Append(Resources.CspVersion + cngVersion);
-                        }
-                        sb.AppendLine();
-                    }
-
-                    csp1Label.Text += sb.ToString();
-
-
-                    // With no providers the test buttons and MFA stay off, but Export stays
-                    // usable. The early return skips the registry checks.
-                    if (_providersToTest.Count == 0)
-                    {
-                        csp1Label.Text = Resources.NoCspDetected;
-                        PeatTestButton.Enabled = TrueCoveButton.Enabled = EkaeButton.Enabled = btnMfa.Enabled = mfaEnabled = false;
-                        PeatTestButton.Font = TrueCoveButton.Font = EkaeButton.Font = btnMfa.Font = fontDisabled;
-                        StatusLabel.ForeColor = csp1Label.ForeColor = Color.Red;
-                        csp1Label.Font = new Font("Tahoma", 8.25f, FontStyle.Bold, GraphicsUnit.Point, 0);
-                        lbl_lastTest.Visible = !String.IsNullOrEmpty(StatusLabel.Text);
-                        LogMessage(Resources.NoCspDetected);
-                        UpdateEventLogView();
-                        return;
-                    }
-                    // Providers are tested in list order: non-exportable CSP, exportable CSP, then
-                    // each CNG provider.
-                    DetermineIfPtdIsEnabled();
-                }
+                csp1Label.Text += data + Resources.CspVersion + version;
+                csp1Label.Text += "\n";
             }
+
+            //Exportable
+            if (GetProvParamData(out data, out version, TestConstants.intelSecureProviderName))
+            {
+                _providersToTest.Add(new ProviderItem { _type = ProviderType.CSP, _name = TestConstants.intelSecureProviderName });
+
+                csp1Label.Text += data + Resources.CspVersion + version;
+                csp1Label.Text += "\n";
+            }
+
+            // Get CNG
+            List<String> cngProvider = CryptoCNG.GetIntelCngProviders();
+
+            foreach (string cngProv in cngProvider)
+            {
+                _providersToTest.Add(new ProviderItem { _type = ProviderType.CNG, _name = cngProv });
+
+                string cngVersion;
+                sb.Append(cngProv);
+                if (GetKSPVersion(cngProv, out cngVersion)) 
+                {
+                    sb.Append(Resources.CspVersion + cngVersion);
+                }
+                sb.AppendLine();
+            }
+
+            csp1Label.Text += sb.ToString();
+
+
+            // With no providers the test buttons and MFA stay off, but Export stays
+            // usable. The early return skips the registry checks.
+            if (_providersToTest.Count == 0)
+            {
+                csp1Label.Text = Resources.NoCspDetected;
+                PeatTestButton.Enabled = TrueCoveButton.Enabled = EkaeButton.Enabled = btnMfa.Enabled = mfaEnabled = false;
+                PeatTestButton.Font = TrueCoveButton.Font = EkaeButton.Font = btnMfa.Font = fontDisabled;
+                StatusLabel.ForeColor = csp1Label.ForeColor = Color.Red;
+                csp1Label.Font = new Font("Tahoma", 8.25f, FontStyle.Bold, GraphicsUnit.Point, 0);
+                lbl_lastTest.Visible = !String.IsNullOrEmpty(StatusLabel.Text);
+                LogMessage(Resources.NoCspDetected);
+                UpdateEventLogView();
+                return;
+            }
+            // Providers are tested in list order: non-exportable CSP, exportable CSP, then
+            // each CNG provider.
+            DetermineIfPtdIsEnabled();
         }
 
         private void DetermineIfPtdIsEnabled()
