@@ -137,9 +137,9 @@ namespace PeatTestApp
             }
 
             // Get CNG
-            List<String> cngProvider = CryptoCNG.GetIntelCngProviders();
+            List<String> cngProviders = CryptoCNG.GetIntelCngProviders();
 
-            foreach (string cngProv in cngProvider)
+            foreach (string cngProv in cngProviders)
             {
                 _providersToTest.Add(new ProviderItem { _type = ProviderType.CNG, _name = cngProv });
 
