@@ -39,8 +39,8 @@ namespace PeatTestApp
         /// CNG tests.
         /// </summary>
         internal readonly string PszContainer = "TestContainer_"+Guid.NewGuid();
-        readonly Font fontEnabled = new Font("Tahoma", 8.25f, FontStyle.Regular, GraphicsUnit.Point, ((0)));
-        readonly Font fontDisabled = new Font("Tahoma", 8.25f, FontStyle.Italic, GraphicsUnit.Point, ((0)));
+        readonly Font fontEnabled = new Font("Tahoma", 8.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
+        readonly Font fontDisabled = new Font("Tahoma", 8.25f, FontStyle.Italic, GraphicsUnit.Point, 0);
         
         
         private static TestArgs.TestsToRun testToRun = TestArgs.TestsToRun.NoTest;

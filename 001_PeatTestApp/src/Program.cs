@@ -13,8 +13,6 @@ namespace PeatTestApp
             Application.SetCompatibleTextRenderingDefault(false);
             // Blocks until the main form closes.
             Application.Run(new PeatTestApplication());
-            
-            return;
         }
     }
 }

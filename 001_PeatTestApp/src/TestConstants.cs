@@ -1,5 +1,4 @@
 using System;
-using static PeatTestApp.PeatTestApplication;
 
 namespace PeatTestApp
 {
