@@ -306,7 +306,7 @@ namespace PeatTestApp
                 minorVersion = ((minorVersion & 0xFF) << 8) + ((minorVersion & 0xFF00) >> 8);
                 uint majorVersion = (dwVersion & 0xFFFF0000) >> 16;
                 majorVersion = ((majorVersion & 0xFF) << 8) + ((majorVersion & 0xFF00) >> 8);
-                version = minorVersion + Resources.VersionSeperator + majorVersion;
+                version = minorVersion + Resources.VersionSeparator + majorVersion;
             }
             catch (Exception exception)
             {

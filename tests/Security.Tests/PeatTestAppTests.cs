@@ -169,7 +169,7 @@ namespace Security.Tests
         {
             Start();
             string providers = OnForm(() => Find("csp1Label").Text);
-            Assert.Equal(string.Join("", Providers.Select(p => p + Resources.CspVersion + (p.Contains("KSP") ? "3.1" : "2" + Resources.VersionSeperator + "1") + "\n")), providers);
+            Assert.Equal(string.Join("", Providers.Select(p => p + Resources.CspVersion + (p.Contains("KSP") ? "3.1" : "2" + Resources.VersionSeparator + "1") + "\n")), providers);
             Assert.StartsWith("Intel(R) IPT with PKI Validation Tool" + Resources.Version, OnForm(() => form.Text));
             Assert.True(OnForm(() => Find("PeatTestButton").Enabled && Find("TrueCoveButton").Visible && Find("EkaeButton").Enabled));
         }

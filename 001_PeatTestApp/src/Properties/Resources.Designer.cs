@@ -298,9 +298,9 @@ namespace PeatTestApp.Properties {
             }
         }
         
-        internal static string VersionSeperator {
+        internal static string VersionSeparator {
             get {
-                return ResourceManager.GetString("VersionSeperator", resourceCulture);
+                return ResourceManager.GetString("VersionSeparator", resourceCulture);
             }
         }
     }
